@@ -1,0 +1,143 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using Xunit;
+
+namespace DecompressBackupApplication.Tests
+{
+    // Each test runs the built program as a user does, against the SQL Server stand-in in
+    // stubs/Smo, whose instances are the sub-folders of SQLSERVER_STANDIN_DIR.
+    public class ProgramTests : IDisposable
+    {
+        private static readonly byte[] DataBytes = Enumerable.Range(0, 50000).Select(i => (byte)(i * 7)).ToArray();
+        private static readonly byte[] LogBytes = Enumerable.Repeat((byte)'L', 20000).ToArray();
+
+        private readonly string dir = Directory.CreateTempSubdirectory("decompress").FullName;
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        private string Instances(params string[] names)
+        {
+            string root = Path.Combine(dir, "instances");
+            foreach (string name in names)
+                Directory.CreateDirectory(Path.Combine(root, name));
+            return root;
+        }
+
+        private string Backup(string name)
+        {
+            string path = Path.Combine(dir, name + ".bak");
+            using (var archive = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                using (var stream = archive.CreateEntry(name + ".mdf", CompressionLevel.Optimal).Open())
+                    stream.Write(DataBytes);
+                using (var stream = archive.CreateEntry(name + "_log.ldf", CompressionLevel.Optimal).Open())
+                    stream.Write(LogBytes);
+            }
+            return path;
+        }
+
+        private static string Run(string instancesDir, params string[] args)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "DecompressBackupApplication.dll"));
+            foreach (string arg in args)
+                start.ArgumentList.Add(arg);
+            start.Environment["SQLSERVER_STANDIN_DIR"] = instancesDir;
+            using (var process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output.Trim();
+            }
+        }
+
+        private static byte[] Content(ZipArchiveEntry entry)
+        {
+            using (var stream = entry.Open())
+            using (var copy = new MemoryStream())
+            {
+                stream.CopyTo(copy);
+                return copy.ToArray();
+            }
+        }
+
+        [Fact]
+        public void MissingArgumentOrFileIsReported()
+        {
+            string instances = Instances("MAIN");
+            Assert.Equal("NO", Run(instances));
+            Assert.Equal("File Not Exist", Run(instances, Path.Combine(dir, "Missing.bak") + "|MAIN||"));
+        }
+
+        [Fact]
+        public void WindowsAuthenticationWritesUncompressedCopyAndCleansUp()
+        {
+            string instances = Instances("MAIN");
+            string bak = Backup("Sales");
+            string oldFile = Path.Combine(dir, "Old.mdf");
+            File.WriteAllText(oldFile, "old");
+            File.WriteAllText(Path.Combine(instances, "MAIN", "Sales.database"), "Sales\tD\t" + oldFile);
+
+            string output = Run(instances, bak + "|MAIN||");
+
+            Assert.Equal(Path.Combine(dir, "Sales_Decompressed.bak"), output);
+            using (var archive = ZipFile.OpenRead(output))
+            {
+                Assert.All(archive.Entries, entry => Assert.Equal(entry.Length, entry.CompressedLength));
+                Assert.Equal(DataBytes, Content(archive.GetEntry("Sales.mdf")));
+                Assert.Equal(LogBytes, Content(archive.GetEntry("Sales_log.ldf")));
+            }
+            Assert.False(File.Exists(Path.Combine(instances, "MAIN", "Sales.database")));
+            Assert.False(File.Exists(oldFile));
+            Assert.False(File.Exists(Path.Combine(dir, "Sales.mdf")));
+            Assert.False(File.Exists(Path.Combine(dir, "Sales_log.ldf")));
+
+            Assert.Equal(Path.Combine(dir, "Sales_Decompressed_1.bak"), Run(instances, bak + "|MAIN||"));
+        }
+
+        [Fact]
+        public void SqlAuthenticationChecksTheLogin()
+        {
+            string instances = Instances("MAIN");
+            File.WriteAllText(Path.Combine(instances, "MAIN", "logins.txt"), "sa:secret\n");
+            string bak = Backup("Sales");
+
+            Assert.Equal(Path.Combine(dir, "Sales_Decompressed.bak"), Run(instances, bak + "|MAIN|sa|secret"));
+            Assert.Equal("AuthenticationFailed", Run(instances, bak + "|MAIN|sa|wrong"));
+        }
+
+        [Fact]
+        public void NamedServerThatIsNotThereIsNotDetected()
+        {
+            Assert.Equal("ServerNotDetected", Run(Instances("MAIN"), Backup("Sales") + "|GONE||"));
+        }
+
+        [Fact]
+        public void DiscoveryUsesInstancesOtherThanExpress()
+        {
+            string bak = Backup("Sales");
+            string root = Instances("SQLEXPRESS", "MAIN");
+            Assert.Equal(Path.Combine(dir, "Sales_Decompressed.bak"), Run(root, bak));
+
+            Directory.Delete(Path.Combine(root, "MAIN"));
+            Assert.Equal("ConnectionFailed", Run(root, bak));
+
+            Directory.Delete(Path.Combine(root, "SQLEXPRESS"));
+            Assert.Equal("ServerNotDetected", Run(root, bak));
+        }
+
+        [Fact]
+        public void DamagedBackupIsCorrupted()
+        {
+            string bak = Path.Combine(dir, "Damaged.bak");
+            File.WriteAllBytes(bak, Enumerable.Repeat((byte)0x55, 1000).ToArray());
+            Assert.Equal("CORRUPTED", Run(Instances("MAIN"), bak + "|MAIN||"));
+        }
+    }
+}
