@@ -19,7 +19,7 @@ namespace Microsoft.SqlServer.Management.Common
 {
     public class StandInConnection
     {
-        public ConnectionState State { get; internal set; } = ConnectionState.Closed;
+        public ConnectionState State { get; internal set; }
     }
 
     public class ServerConnection
