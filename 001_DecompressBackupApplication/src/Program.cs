@@ -44,6 +44,9 @@ namespace DecompressBackupApplication
                     return 0;
                 }
 
+                // A bare or relative name is made full here; the server would resolve it against its
+                // own folder.
+                filePath = System.IO.Path.GetFullPath(filePath);
                 string bakFolder = System.IO.Path.GetDirectoryName(filePath) ?? System.IO.Directory.GetCurrentDirectory();
                 string backupDBName = System.IO.Path.GetFileNameWithoutExtension(filePath);
 
@@ -75,12 +78,11 @@ namespace DecompressBackupApplication
                         System.IO.Directory.CreateDirectory(altFolder);
 
                         string newBakPath = System.IO.Path.Combine(altFolder, bakInfo.Name);
-                        // An existing file of the same name is reused without comparing content or
-                        // size. A stale copy from an earlier run would be restored in place of the
-                        // given file.
-                        if (!System.IO.File.Exists(newBakPath))
+                        // A file of the same name left there by an earlier run is overwritten; only the
+                        // given file itself, when it already lies in that folder, is reused.
+                        if (filePath != newBakPath)
                         {
-                            System.IO.File.Copy(filePath, newBakPath);
+                            System.IO.File.Copy(filePath, newBakPath, true);
                             log.Error($"Copied .bak to {newBakPath}");
                         }
                         else
@@ -175,10 +177,11 @@ namespace DecompressBackupApplication
                         break;
                     }
 
-                    // These three codes come from the backup file itself, not from the instance.
+                    // These two codes come from the backup file itself, not from the instance.
                     // Trying another instance would give the same outcome, so the loop stops
-                    // early.
-                    if (finalResult == "CORRUPTED" || finalResult == "INCOMPATIBLE" || finalResult == "AccessDenied")
+                    // early. AccessDenied depends on the instance's service account, so the next
+                    // instance is still tried.
+                    if (finalResult == "CORRUPTED" || finalResult == "INCOMPATIBLE")
                         break;
                 }
 
@@ -307,7 +310,8 @@ namespace DecompressBackupApplication
 
         static bool PerformRestore(Server server, string bakFilePath, string bakFolder, string serverName, ref string result)
         {
-            string newDBName = System.IO.Path.GetFileNameWithoutExtension(bakFilePath);
+            string bakName = System.IO.Path.GetFileNameWithoutExtension(bakFilePath);
+            string newDBName = bakName;
             string backupMDFPath = bakFolder;
             string backupLDFPath = bakFolder;
 
@@ -387,23 +391,21 @@ namespace DecompressBackupApplication
                     return false;
                 }
 
-                // 2) Drop existing DB with same name if present
+                // 2) Keep an existing DB with the same name: restore under a free name
                 try
                 {
-                    // Any database with the same name as the .bak file on the target instance is
-                    // dropped here, after its sessions are killed. A drop failure is only logged;
-                    // ReplaceDatabase below then overwrites it during the restore.
-                    if (server.Databases.Contains(newDBName))
+                    // A database with the same name as the .bak file on the target instance is
+                    // left alone; the backup is restored under the first free name with a numeric
+                    // suffix, for example X_1, which steps 6 and 7 then drop and delete.
+                    for (int dbIdx = 1; server.Databases.Contains(newDBName); dbIdx++)
                     {
-                        log.Error($"[Instance: {serverName}] Database {newDBName} exists — killing processes and dropping.");
-                        server.KillAllProcesses(newDBName);
-                        server.Databases[newDBName].Drop();
-                        log.Error($"[Instance: {serverName}] Dropped existing DB: {newDBName}");
+                        log.Error($"[Instance: {serverName}] Database {newDBName} exists — restoring under another name.");
+                        newDBName = $"{bakName}_{dbIdx}";
                     }
                 }
                 catch (Exception exDrop)
                 {
-                    log.Error($"[Instance: {serverName}] Failed to drop existing DB {newDBName}: {exDrop}");
+                    log.Error($"[Instance: {serverName}] Failed to check for existing DB {newDBName}: {exDrop}");
                 }
 
                 // 3) Prepare restore
@@ -423,13 +425,15 @@ namespace DecompressBackupApplication
                     {
                         string logicalName = row["LogicalName"].ToString();
                         string fileType = row["Type"].ToString();
-                        // Every data file (any Type other than "L") maps to the same .mdf path,
-                        // and every log file to the same _log.ldf path. So a backup with more than
-                        // one data or log file relocates several logical files onto one physical
-                        // path.
+                        // Data files (any Type other than "L") map to the .mdf path and log files
+                        // to the _log.ldf path. A path taken by an earlier file of this backup, or
+                        // by a file already in the folder, gets the next free numeric suffix, for
+                        // example X_1.mdf.
                         string physicalPath = fileType == "L"
                             ? System.IO.Path.Combine(backupLDFPath, newDBName + "_log.ldf")
                             : System.IO.Path.Combine(backupMDFPath, newDBName + ".mdf");
+                        for (int fileIdx = 1; tempFiles.Contains(physicalPath) || System.IO.File.Exists(physicalPath); fileIdx++)
+                            physicalPath = System.IO.Path.Combine(bakFolder, $"{newDBName}_{fileIdx}{System.IO.Path.GetExtension(physicalPath)}");
 
                         restore.RelocateFiles.Add(new RelocateFile(logicalName, physicalPath));
                         // The relocated paths are recorded so step 7 can delete them, even when
@@ -452,9 +456,8 @@ namespace DecompressBackupApplication
                 {
                     log.Error($"[Instance: {serverName}] Executing SqlRestore...");
                     // A restore failure does not return here. It sets result and falls through, so
-                    // the drop and file cleanup still run. The BACKUP below then fails and
-                    // overwrites result with "BackupFailed", which hides the CORRUPTED or
-                    // INCOMPATIBLE code.
+                    // the drop and file cleanup still run. The BACKUP below then fails but keeps a
+                    // CORRUPTED or INCOMPATIBLE code.
                     restore.SqlRestore(server);
                     log.Error($"[Instance: {serverName}] Restore completed successfully.");
                 }
@@ -490,13 +493,13 @@ namespace DecompressBackupApplication
                 // The output goes next to the (possibly relocated) .bak. A numeric suffix is added
                 // until the name is free, for example X_Decompressed.bak, then
                 // X_Decompressed_1.bak, and so on.
-                string decompressedBakPath = System.IO.Path.Combine(bakFolder, newDBName + "_Decompressed.bak");
+                string decompressedBakPath = System.IO.Path.Combine(bakFolder, bakName + "_Decompressed.bak");
                 // ensure unique name
                 string uniqueBak = decompressedBakPath;
                 int idx = 1;
                 while (System.IO.File.Exists(uniqueBak))
                 {
-                    uniqueBak = System.IO.Path.Combine(bakFolder, $"{newDBName}_Decompressed_{idx}.bak");
+                    uniqueBak = System.IO.Path.Combine(bakFolder, $"{bakName}_Decompressed_{idx}.bak");
                     idx++;
                 }
 
@@ -513,7 +516,8 @@ namespace DecompressBackupApplication
                 catch (Exception exBackup)
                 {
                     log.Error($"[Instance: {serverName}] Backup creation failed: {exBackup}");
-                    result = "BackupFailed";
+                    if (result != "CORRUPTED" && result != "INCOMPATIBLE")
+                        result = "BackupFailed";
                     // continue to cleanup
                 }
 

@@ -12,6 +12,7 @@ namespace DecompressBackupApplication.Tests
     public class ProgramTests : IDisposable
     {
         private static readonly byte[] DataBytes = Enumerable.Range(0, 50000).Select(i => (byte)(i * 7)).ToArray();
+        private static readonly byte[] ArchiveBytes = Enumerable.Range(0, 30000).Select(i => (byte)(i * 3)).ToArray();
         private static readonly byte[] LogBytes = Enumerable.Repeat((byte)'L', 20000).ToArray();
 
         private readonly string dir = Directory.CreateTempSubdirectory("decompress").FullName;
@@ -36,6 +37,8 @@ namespace DecompressBackupApplication.Tests
             {
                 using (var stream = archive.CreateEntry(name + ".mdf", CompressionLevel.Optimal).Open())
                     stream.Write(DataBytes);
+                using (var stream = archive.CreateEntry("Archive.mdf", CompressionLevel.Optimal).Open())
+                    stream.Write(ArchiveBytes);
                 using (var stream = archive.CreateEntry(name + "_log.ldf", CompressionLevel.Optimal).Open())
                     stream.Write(LogBytes);
             }
@@ -80,9 +83,10 @@ namespace DecompressBackupApplication.Tests
         {
             string instances = Instances("MAIN");
             string bak = Backup("Sales");
-            string oldFile = Path.Combine(dir, "Old.mdf");
-            File.WriteAllText(oldFile, "old");
-            File.WriteAllText(Path.Combine(instances, "MAIN", "Sales.database"), "Sales\tD\t" + oldFile);
+            string existingFile = Path.Combine(dir, "Sales.mdf");
+            File.WriteAllText(existingFile, "existing");
+            string existingRecord = Path.Combine(instances, "MAIN", "Sales.database");
+            File.WriteAllText(existingRecord, "Sales\tD\t" + existingFile);
 
             string output = Run(instances, bak + "|MAIN||");
 
@@ -91,12 +95,15 @@ namespace DecompressBackupApplication.Tests
             {
                 Assert.All(archive.Entries, entry => Assert.Equal(entry.Length, entry.CompressedLength));
                 Assert.Equal(DataBytes, Content(archive.GetEntry("Sales.mdf")));
+                Assert.Equal(ArchiveBytes, Content(archive.GetEntry("Archive.mdf")));
                 Assert.Equal(LogBytes, Content(archive.GetEntry("Sales_log.ldf")));
             }
-            Assert.False(File.Exists(Path.Combine(instances, "MAIN", "Sales.database")));
-            Assert.False(File.Exists(oldFile));
-            Assert.False(File.Exists(Path.Combine(dir, "Sales.mdf")));
-            Assert.False(File.Exists(Path.Combine(dir, "Sales_log.ldf")));
+            // The database already on the instance under the backup's name is kept, and the
+            // restored copy's files are gone.
+            Assert.Equal("Sales\tD\t" + existingFile, File.ReadAllText(existingRecord));
+            Assert.Equal("existing", File.ReadAllText(existingFile));
+            Assert.Equal(new[] { bak, existingFile, output }, Directory.GetFiles(dir).Order(StringComparer.Ordinal));
+            Assert.Single(Directory.GetFiles(Path.Combine(instances, "MAIN")));
 
             Assert.Equal(Path.Combine(dir, "Sales_Decompressed_1.bak"), Run(instances, bak + "|MAIN||"));
         }
