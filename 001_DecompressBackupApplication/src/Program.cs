@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Linq;
 using Microsoft.SqlServer.Management.Smo;
 using Microsoft.SqlServer.Management.Common;
 using log4net;
@@ -105,7 +104,6 @@ namespace DecompressBackupApplication
                 try
                 {
                     instances = SmoApplication.EnumAvailableSqlServers(true);
-                    var names = instances.AsEnumerable().Select(r => r["Name"].ToString()).ToList();
                     log.Error($"Detected {instances.Rows.Count} SQL instances.");
                 }
                 catch (Exception ex)
