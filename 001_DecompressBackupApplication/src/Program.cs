@@ -562,12 +562,6 @@ namespace DecompressBackupApplication
                 }
 
                 // if nothing set
-                if (result == null)
-                {
-                    result = "ConnectionFailed";
-                }
-
-                // This repeats the null check above and also covers an empty string.
                 if (string.IsNullOrEmpty(result)) result = "ConnectionFailed";
                 log.Error($"[Instance: {serverName}] In Perform Restore 1: " + result);
                 return false;
