@@ -401,9 +401,9 @@ namespace DecompressBackupApplication
                         newDBName = $"{bakName}_{dbIdx}";
                     }
                 }
-                catch (Exception exDrop)
+                catch (Exception exCheck)
                 {
-                    log.Error($"[Instance: {serverName}] Failed to check for existing DB {newDBName}: {exDrop}");
+                    log.Error($"[Instance: {serverName}] Failed to check for existing DB {newDBName}: {exCheck}");
                 }
 
                 // 3) Prepare restore
@@ -531,9 +531,9 @@ namespace DecompressBackupApplication
                         log.Error($"[Instance: {serverName}] Dropped restored DB after backup.");
                     }
                 }
-                catch (Exception exDrop2)
+                catch (Exception exDrop)
                 {
-                    log.Error($"[Instance: {serverName}] Failed to drop restored DB after backup: {exDrop2}");
+                    log.Error($"[Instance: {serverName}] Failed to drop restored DB after backup: {exDrop}");
                 }
 
                 // 7) Delete temporary relocated files
