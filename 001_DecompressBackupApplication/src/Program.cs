@@ -431,7 +431,7 @@ namespace DecompressBackupApplication
                             ? System.IO.Path.Combine(backupLDFPath, newDBName + "_log.ldf")
                             : System.IO.Path.Combine(backupMDFPath, newDBName + ".mdf");
                         for (int fileIdx = 1; tempFiles.Contains(physicalPath) || System.IO.File.Exists(physicalPath); fileIdx++)
-                            physicalPath = System.IO.Path.Combine(bakFolder, $"{newDBName}_{fileIdx}{System.IO.Path.GetExtension(physicalPath)}");
+                            physicalPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(physicalPath), $"{newDBName}_{fileIdx}{System.IO.Path.GetExtension(physicalPath)}");
 
                         restore.RelocateFiles.Add(new RelocateFile(logicalName, physicalPath));
                         // The relocated paths are recorded so step 7 can delete them, even when
